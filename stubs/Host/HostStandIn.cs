@@ -52,8 +52,15 @@ namespace Finkit.ManicTime.Plugins
         public void Load(Assembly assembly, string contentDir)
         {
             var context = new PluginContext { Spec = assembly.GetName().Name, ContentDir = contentDir };
-            foreach (var type in assembly.GetTypes().Where(t => t.IsDefined(typeof(PluginAttribute))))
+            foreach (var type in LoadableTypes(assembly).Where(t => t != null && t.IsDefined(typeof(PluginAttribute))))
                 Container.Build(type, ConstructorParameter.Create(context));
+        }
+
+        // Types whose base can't be loaded (WPF under Mono) are left out.
+        private static Type[] LoadableTypes(Assembly assembly)
+        {
+            try { return assembly.GetTypes(); }
+            catch (ReflectionTypeLoadException e) { return e.Types; }
         }
     }
 
@@ -97,21 +104,13 @@ namespace Finkit.ManicTime.Plugins.Timelines
 
         public TimelineType(string spec, string name, Func<string> getDefaultDisplayName)
         {
-            Spec = spec;
             Name = name;
             _getDefaultDisplayName = getDefaultDisplayName;
         }
 
-        public string Spec { get; }
         public string Name { get; }
-        public bool AllowMultipleInstances { get; private set; }
         public string GetDefaultDisplayName() => _getDefaultDisplayName();
-
-        public TimelineType WithAllowMultipleInstances(bool allow)
-        {
-            AllowMultipleInstances = allow;
-            return this;
-        }
+        public TimelineType WithAllowMultipleInstances(bool allow) => this;
     }
 
     public class Timeline
@@ -123,13 +122,11 @@ namespace Finkit.ManicTime.Plugins.Timelines
         {
             TimelineType = timelineType;
             TypeName = typeName;
-            GenericTypeName = genericTypeName;
             _getDefaultDisplayName = getDefaultDisplayName;
         }
 
         public TimelineType TimelineType { get; }
         public string TypeName { get; }
-        public string GenericTypeName { get; }
         public string SourceTypeName { get; set; }
         public string SourceAddress { get; set; }
         public TimeSpan UpdateInterval { get; set; }
@@ -348,16 +345,9 @@ namespace Finkit.ManicTime.Client.Views.DayView
 
     public class DayViewLoadResult
     {
-        public DayViewLoadResult(Activity[] activities, Folder[] folders, object timestamp)
-        {
-            Activities = activities;
-            Folders = folders;
-            Timestamp = timestamp;
-        }
+        public DayViewLoadResult(Activity[] activities, Folder[] folders, object timestamp) => Activities = activities;
 
         public Activity[] Activities { get; }
-        public Folder[] Folders { get; }
-        public object Timestamp { get; }
     }
 }
 

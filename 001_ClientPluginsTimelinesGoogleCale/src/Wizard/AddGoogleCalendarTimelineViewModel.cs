@@ -304,9 +304,9 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 }
 
                 //Creation
-                timeline = (GoogleCalendarTimeline)mTimelineFactory.Create(nameof(GoogleCalendarTimelineSource), "CLASS_TIMELINE_GOOGLECALENDAR");
+                timeline = (GoogleCalendarTimeline)mTimelineFactory.Create(GoogleCalendarLoaderPlugin.SourceTypeName, "CLASS_TIMELINE_GOOGLECALENDAR");
                 // Source type and key are set only at creation; editing keeps the existing values.
-                timeline.SourceTypeName = nameof(GoogleCalendarTimelineSource);
+                timeline.SourceTypeName = GoogleCalendarLoaderPlugin.SourceTypeName;
                 timeline.TimelineKey = mTimelineKey;
                 timeline.SourceAddress = "";
             }
