@@ -67,9 +67,11 @@ public static class Program
     // Opens a saved Google timeline with the given key, as the host does, and checks the calendars.
     private static Timeline EditGoogleTimeline(string timelineKey, string[] calendarIds)
     {
-        dynamic timeline = Host.Registry.TimelineFactories.Single(f => f.Key.EndsWith("/GoogleCalendar")).Value();
+        // The plug-in registers its timeline factory and its source type under one name.
+        var factory = Host.Registry.TimelineFactories.Single(f => f.Key.EndsWith("/GoogleCalendar"));
+        dynamic timeline = factory.Value();
         timeline.TimelineKey = timelineKey;
-        timeline.SourceTypeName = Host.Registry.SourceTypes.Keys.Single(k => k.EndsWith("/GoogleCalendar"));
+        timeline.SourceTypeName = factory.Key;
         var page = Page("/GoogleCalendar", new TimelineEditorWizardState { EditedTimeline = timeline, UpdateTimeline = t => { } });
         SpinWait.SpinUntil(() => page.CalendarListVisible, 30000);
         Console.WriteLine("Calendars:");
