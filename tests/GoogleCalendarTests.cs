@@ -131,7 +131,7 @@ namespace Tests
         }
 
         [Fact]
-        public void EditedTimelineHasItsCalendarsCheckedAndIsUpdated()
+        public void EditedTimelineHasItsCalendarsCheckedAndIsUpdatedOrReportsAListFailure()
         {
             var timeline = Timeline("home");
             var updated = new List<Timeline>();
@@ -140,6 +140,11 @@ namespace Tests
             Assert.Equal(new[] { "home" }, page.CalendarList.Where(c => c.IsChecked).Select(c => c.Id));
             Assert.True(page.CanMoveToNextPage());
             Assert.Same(timeline, Assert.Single(updated));
+
+            _server.Dispose();
+            var failed = Page(new TimelineEditorWizardState { EditedTimeline = timeline });
+            WaitFor(() => !failed.AuthorizeCommand.CanExecute);
+            Assert.NotNull(failed.Error);
         }
 
         [Fact]

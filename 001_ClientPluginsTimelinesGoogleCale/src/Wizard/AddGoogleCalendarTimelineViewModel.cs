@@ -186,8 +186,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
         }
 
         /// <summary>
-        /// async void because it overrides a void hook; exceptions from loading an edited
-        /// timeline's calendars are not caught here.
+        /// async void because it overrides a void hook; failures loading an edited timeline's
+        /// calendars land in Error rather than escaping.
         /// </summary>
         public async override void OnViewLoaded(bool isReloaded)
         {
@@ -200,7 +200,14 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             {
                 Title = string.IsNullOrEmpty(state.EditedTimeline.DisplayName) ? Translation.Current["ADD_GOOGLE"] : state.EditedTimeline.DisplayName;
 
-                await ContinueAfterAuthorization();
+                try
+                {
+                    await ContinueAfterAuthorization();
+                }
+                catch (Exception exception)
+                {
+                    Error = exception;
+                }
             }
 
             // Editing reuses stored credentials, so signing in again is offered only for new
