@@ -73,7 +73,9 @@ public static class Program
         timeline.TimelineKey = timelineKey;
         timeline.SourceTypeName = factory.Key;
         var page = Page("/GoogleCalendar", new TimelineEditorWizardState { EditedTimeline = timeline, UpdateTimeline = t => { } });
-        SpinWait.SpinUntil(() => page.CalendarListVisible, 30000);
+        SpinWait.SpinUntil(() => page.CalendarListVisible || page.Error != null, 30000);
+        if (!page.CalendarListVisible)
+            throw new InvalidOperationException("The Google page did not list the calendars.");
         Console.WriteLine("Calendars:");
         foreach (var calendar in page.CalendarList)
         {
