@@ -30,10 +30,10 @@ namespace ClientPlugins.Timelines.GoogleCalendar
         public GoogleCalendarLoaderPlugin(IServiceLocator serviceLocator, ITranslator translator, ITimelineTypeRegistry timelineTypeRegistry, ISourceTypeRegistry sourceTypeRegistry, IObjectBuilder objectBuilder, PluginContext pluginContext, IServiceRegistry serviceRegistry)
         {
             // Register services
-            var dataFetcher = new GoogleCalendarService(pluginContext.ContentDir);
+            var googleCalendarService = new GoogleCalendarService(pluginContext.ContentDir);
             // One shared instance is registered before the loader and fetcher are built, so both
             // resolve this same service.
-            serviceRegistry.RegisterInstance<GoogleCalendarService>(dataFetcher);
+            serviceRegistry.RegisterInstance<GoogleCalendarService>(googleCalendarService);
             serviceRegistry.RegisterInstance<GoogleCalendarImporter>();
             // Built only after the service registrations above, since the loader may depend on
             // them.

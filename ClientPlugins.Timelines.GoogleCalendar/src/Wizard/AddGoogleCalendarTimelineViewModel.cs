@@ -329,17 +329,17 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             timeline.UpdateInterval = TimeSpan.FromMinutes(10);
 
             // A missing list (sign-in never completed) is treated as no selection.
-            var calendarListTyped = (CalendarList ?? new GoogleCalendarListItem[0]).Where(c => c.IsChecked).ToArray();
+            var checkedCalendars = (CalendarList ?? new GoogleCalendarListItem[0]).Where(c => c.IsChecked).ToArray();
             // At least one calendar must be checked; otherwise show the error and stay on the
             // page.
-            if (!calendarListTyped.Any())
+            if (!checkedCalendars.Any())
             {
                 Error = new ArgumentException("ERROR_CONNECTING_TO_GOOGLE");
                 ConnectionStatusVisible = true;
                 return false;
             }
 
-            timeline.CalendarsToShow = (from c in calendarListTyped
+            timeline.CalendarsToShow = (from c in checkedCalendars
                                         select c.Id).ToArray();
 
             // Checked again rather than by the timeline variable, since both branches leave it
