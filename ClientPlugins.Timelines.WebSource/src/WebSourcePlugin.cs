@@ -31,7 +31,6 @@ namespace ClientPlugins.Timelines.WebSource
             var webDayViewLoader = objectBuilder.Build<WebDayViewLoader>(ConstructorParameter.Create(timelineDtoTranslator));
             sourceTypeRegistry.RegisterDayViewLoader(SourceTypeName, webDayViewLoader);
             sourceTypeRegistry.RegisterAddTimelineViewModelFactory(SourceTypeName, serviceLocator.GetInstance<AddWebSourceTimelineViewModel>);
-            // The number passed with the source type is kept as given.
             sourceTypeRegistry.RegisterSourceType(new SourceType(SourceTypeName,
                     () => translator.GetTranslation(TranslationKeyCustomWebSourceType),
                     6)
